@@ -109,7 +109,7 @@ namespace JalbeVik.Launcher
                 TrangThai.Text = kq.Error.MoTaChoKhach();
                 // Only rejected credentials move focus back to the password. Network and other
                 // failures leave focus where it was.
-                if (kq.Error.Kind == ApiFailureKind.AuthRejected) DnPass.Focus();
+                if (kq.Error.Kind == ApiFailureKind.Denied) DnPass.Focus();
                 return;
             }
 

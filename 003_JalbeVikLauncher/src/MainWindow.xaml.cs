@@ -223,7 +223,7 @@ namespace JalbeVik.Launcher
                     // The process is recorded so a second click brings it forward. It is then
                     // watched for an early exit, and old versions are pruned once the new one is
                     // confirmed OK.
-                    case JalbeVik.Core.Session.StartAppOutcome.Started:
+                    case JalbeVik.Core.Session.StartAppOutcome.Ok:
                         GhiNhoAppCon(t.ProductId, res.TienTrinh);
                         NhinAppConMotLat(t.ProductId, res.TienTrinh, t.Ten, layout.DataDir);
                         DonAppConKhiCoOk(layout);
@@ -242,7 +242,7 @@ namespace JalbeVik.Launcher
                             "JalbeVik", MessageBoxButton.OK, MessageBoxImage.Information);
                         break;
 
-                    case JalbeVik.Core.Session.StartAppOutcome.AuthRejected:
+                    case JalbeVik.Core.Session.StartAppOutcome.OpenSessionFailed:
                         // A machine mismatch clears the stored account and returns to login with
                         // the username filled in.
                         if (res.ApiError.Code == "MACHINE_MISMATCH")
@@ -281,9 +281,9 @@ namespace JalbeVik.Launcher
                                     MessageBox.Show(canhBao, "JalbeVik", MessageBoxButton.OK, MessageBoxImage.Warning);
                                 nut.Content = "Đang mở…";
                                 var lai = await App.Apps.StartAsync(t.ProductId, _acc.AccountToken);
-                                // On the retry, any outcome other than Started only shows its
+                                // On the retry, any outcome other than Ok only shows its
                                 // message, and no second refresh is tried.
-                                if (lai.Outcome != JalbeVik.Core.Session.StartAppOutcome.Started)
+                                if (lai.Outcome != JalbeVik.Core.Session.StartAppOutcome.Ok)
                                 {
                                     MessageBox.Show(lai.MoTaChoKhach(), "JalbeVik", MessageBoxButton.OK, MessageBoxImage.Warning);
                                     break;
@@ -410,9 +410,9 @@ namespace JalbeVik.Launcher
 
             NutTaiKhoan.IsEnabled = false;
             var lo = await App.Auth.LogoutAsync();
-            // ServerKhongBao gets an extra warning that the server was not told. Login opens for
-            // every outcome.
-            if (lo == LogoutOutcome.ServerKhongBao)
+            // LocalOnlyServerUnreachable gets an extra warning that the server was not told. Login
+            // opens for every outcome.
+            if (lo == LogoutOutcome.LocalOnlyServerUnreachable)
                 MessageBox.Show(
                     "Đã đăng xuất trên máy này, nhưng không báo được máy chủ (mất mạng). " +
                     "Nếu auto đang chạy, nó sẽ tự dừng khi vé hết hạn.",

@@ -35,7 +35,10 @@ public sealed class ApiClient
         Uri.TryCreate(Environment.GetEnvironmentVariable("BELRILIX_LICENSE_BASE"), UriKind.Absolute, out var lb)
             ? lb : new Uri("https://license.example/");
 
-    public static readonly Uri CdnBase = new("https://cdn.example/");
+    /// <summary>Dia chi CDN (manifest, goi cai, icon); bien moi truong BELRILIX_CDN_BASE ghi de neu hop le.</summary>
+    public static readonly Uri CdnBase =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("BELRILIX_CDN_BASE"), UriKind.Absolute, out var cb)
+            ? cb : new Uri("https://cdn.example/");
 
     /// <summary>
     /// SnakeCaseLower sends a property such as LauncherVersion as launcher_version, and

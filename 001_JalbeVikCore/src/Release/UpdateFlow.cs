@@ -65,11 +65,11 @@ public sealed class UpdateFlow
         var coBan = installedVersion != null;
         // ----- Manifest + chu ky -----
         var plan = await _checker.CheckAsync(ManifestUrl(productId, channel), installedVersion ?? "0.0.0", productId, channel, ct).ConfigureAwait(false);
-        // A missing installed version is passed to the checker as "0.0.0". Only RejectedManifest
-        // and UpToDate return here; every other decision falls through to the download.
+        // A missing installed version is passed to the checker as "0.0.0". Only Reject and
+        // UpToDate return here; every other decision falls through to the download.
         switch (plan.Decision)
         {
-            case UpdateDecision.RejectedManifest:
+            case UpdateDecision.Reject:
                 // Manifest sai/khong xac thuc -> KHONG doi version. Neu da co ban cai, van chay.
                 return coBan
                     ? new(UpdateOutcome.KeptInstalled, installedVersion, plan.Reason ?? "manifest bi tu choi", plan)

@@ -73,14 +73,14 @@ public sealed class AppLauncher
         // ArtifactHashAgeS.
         var tuoiBam = banChay is not null
             ? ArtifactHasher.TuoiGiay(banChay, hostBootId)
-            : ((long Tuoi, bool ConToi)?)null;
+            : ((long TuoiGiay, bool TuoiCuChac)?)null;
         ApiResult<OpenSessionResponse> open;
         open = await _sessions.OpenAsync(new OpenSessionRequest
         {
             ProductId = productId, MachineId = machineId,
             ClientVersion = install.Version,
             ArtifactHash = banChay?.Hash,
-            ArtifactHashAgeS = tuoiBam?.Tuoi,
+            ArtifactHashAgeS = tuoiBam?.TuoiGiay,
             HostBootId = hostBootId is { Length: > 0 } ? hostBootId : null,
         }, accountToken, ct).ConfigureAwait(false);
         // Session failure returns before any pipe, journal entry or process is created.

@@ -30,7 +30,7 @@ public sealed record StartAppResult(
             HandoffFailure.KhongBietClient => "Không xác định được tiến trình nhận phiên. Đã dừng để an toàn.",
             HandoffFailure.MultipleClients => "Có nhiều tiến trình cùng cố nhận phiên. Đã dừng để an toàn.",
             HandoffFailure.AppConThoatSom => MaThoatSom is { } ma
-                ? Core.MaThoatAppCon.CauChoKhach(ma) ?? "Auto đang chạy sẵn. Tìm trên thanh tác vụ."
+                ? MaThoatAppCon.CauChoKhach(ma) ?? "Auto đang chạy sẵn. Tìm trên thanh tác vụ."
                 : "Auto đóng ngay khi vừa mở. Hãy thử lại.",
             _ => "Không chuyển được phiên cho auto. Đã dừng, vui lòng thử lại.",
         },
