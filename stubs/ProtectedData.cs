@@ -50,16 +50,13 @@ public static class ProtectedData
         var path = Path.Combine(dir, "master.key");
         if (File.Exists(path)) return File.ReadAllBytes(path);
         Directory.CreateDirectory(dir);
-        try
-        {
-            using var fs = new FileStream(path, new FileStreamOptions
-            {
-                Mode = FileMode.CreateNew, Access = FileAccess.Write,
-                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
-            });
-            fs.Write(RandomNumberGenerator.GetBytes(32));
-        }
-        catch (IOException) when (File.Exists(path)) { /* another process made it first */ }
+        // Written aside and moved in whole, so a reader never sees half a key.
+        var tmp = $"{path}.{Guid.NewGuid():N}.tmp";
+        File.WriteAllBytes(tmp, []);
+        File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        File.WriteAllBytes(tmp, RandomNumberGenerator.GetBytes(32));
+        try { File.Move(tmp, path); }
+        catch (IOException) when (File.Exists(path)) { File.Delete(tmp); /* another process made it first */ }
         return File.ReadAllBytes(path);
     }
 }
