@@ -1,8 +1,7 @@
 /*
  * The run journal of a version folder (.launcher-runs.json): one entry per launch, with the
  * launcher that started it, the processes it owns and whether the launch has settled. The pruner
- * keeps a version while an entry names a live process or a launch under way. Settled entries whose
- * processes are all gone are dropped when a new launch begins.
+ * keeps a version while an entry names a live process or a launch under way.
  */
 using System.Text.Json;
 using JalbeVik.Core.Release;
@@ -25,11 +24,8 @@ public static class AppRunJournal
     public static bool TryBegin(string versionDir, out string? entryId)
     {
         var id = Guid.NewGuid().ToString("N");
-        entryId = Sua(versionDir, ds =>
-        {
-            ds.RemoveAll(c => c.Settled && !c.Processes.Any(WindowsProcessIdentityProbe.Instance.IsSameLiveProcess));
-            ds.Add(new ChungCu { Id = id, Launcher = ProcessIdentity.Capture(Environment.ProcessId) });
-        }) ? id : null;
+        entryId = Sua(versionDir, ds => ds.Add(new ChungCu { Id = id, Launcher = ProcessIdentity.Capture(Environment.ProcessId) }))
+            ? id : null;
         return entryId is not null;
     }
 
