@@ -73,18 +73,21 @@ public sealed class LauncherConfig : Auth.IDemGiaHan
 
     public void Save(string path)
     {
+        string? tmp = null;
         try
         {
             var dir = Path.GetDirectoryName(path)!;
             Directory.CreateDirectory(dir);
             // Ghi tmp rồi Move: không để một bên mở nửa file mà đọc.
-            var tmp = Path.Combine(dir, $".launcher-{Guid.NewGuid():N}.tmp");
+            tmp = Path.Combine(dir, $".launcher-{Guid.NewGuid():N}.tmp");
             File.WriteAllText(tmp, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
             File.Move(tmp, path, overwrite: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // launcher.json là phụ — không để lỗi ghi làm sập luồng đang chạy.
+            try { if (tmp != null) File.Delete(tmp); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
     }
 }

@@ -144,7 +144,9 @@ public sealed class ApiClient
             try
             {
                 using var req = makeRequest();
-                resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+                // The body is read here too, so the timeout and the retries below also cover a
+                // reply that stalls or breaks off after its headers.
+                resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {

@@ -62,6 +62,7 @@ public sealed class TokenStore
 
     public bool Save(StoredAccount account)
     {
+        string? tmp = null;
         try
         {
             var dir = Path.GetDirectoryName(_path)!;
@@ -71,7 +72,7 @@ public sealed class TokenStore
 
             // The GUID name keeps concurrent saves from sharing a temp file, and using the target
             // directory keeps the final move within one folder.
-            var tmp = Path.Combine(dir, $".account-{Guid.NewGuid():N}.tmp");
+            tmp = Path.Combine(dir, $".account-{Guid.NewGuid():N}.tmp");
             File.WriteAllBytes(tmp, protectedBytes);
             // Đọc lại tệp tạm để chắc chắn giải mã ra đúng nội dung trước khi thay tệp chính.
             var doc = ProtectedData.Unprotect(File.ReadAllBytes(tmp), Entropy, DataProtectionScope.CurrentUser);
@@ -88,6 +89,7 @@ public sealed class TokenStore
                                    || ex is IOException
                                    || ex is UnauthorizedAccessException)
         {
+            if (tmp != null) TryDelete(tmp);
             return false;
         }
     }

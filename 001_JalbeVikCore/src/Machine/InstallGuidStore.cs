@@ -46,8 +46,11 @@ public static class InstallGuidStore
         }
 
         // Reached when the write fails, or when the file cannot be read back after a successful
-        // write.
-        return (GetOrCreateInUserRegistry(), InstallGuidSource.UserRegistry);
+        // write. When HKCU fails too, the GUID is saved nowhere and changes on every call, so the
+        // machine ID built from it also changes.
+        return GetOrCreateInUserRegistry() is { } fromRegistry
+            ? (fromRegistry, InstallGuidSource.UserRegistry)
+            : (NewGuid(), InstallGuidSource.Unsaved);
     }
 
     /// <summary>
@@ -71,6 +74,7 @@ public static class InstallGuidStore
 
     private static bool TryWriteFileAtomic(string path, string guid)
     {
+        string? tmp = null;
         try
         {
             var dir = Path.GetDirectoryName(path);
@@ -79,18 +83,22 @@ public static class InstallGuidStore
 
             // Each call gets its own temporary name, so two processes writing at the same time
             // never share a temporary file.
-            var tmp = Path.Combine(dir, $"{FileName}.{System.Guid.NewGuid():N}.tmp");
+            tmp = Path.Combine(dir, $"{FileName}.{System.Guid.NewGuid():N}.tmp");
             File.WriteAllText(tmp, guid);
             // Validate the temp file before the rename so a bad write never replaces the identity.
             var written = File.ReadAllText(tmp).Trim();
             if (!IsWellFormed(written)) { TryDelete(tmp); return false; }
 
-            // With overwrite set to true, the last rename replaces any file already there.
-            File.Move(tmp, path, overwrite: true);
+            // Only a malformed file is replaced: a well-formed one that another process saved
+            // meanwhile makes the rename throw, and the caller reads that process's GUID back.
+            File.Move(tmp, path, overwrite: File.Exists(path) && TryReadFile(path) is null);
             return true;
         }
         catch
         {
+            if (tmp != null) TryDelete(tmp);
+            // The rename lost to another process's file: that GUID is the one to read back.
+            if (TryReadFile(path) is not null) return true;
             return false; // ACL-denied or read-only FS — caller falls back to HKCU
         }
     }
@@ -100,7 +108,7 @@ public static class InstallGuidStore
         try { File.Delete(path); } catch { /* best effort — leftover junk file is harmless */ }
     }
 
-    private static string GetOrCreateInUserRegistry()
+    private static string? GetOrCreateInUserRegistry()
     {
         try
         {
@@ -122,10 +130,9 @@ public static class InstallGuidStore
         catch
         {
             // Last-resort path — neither the ProgramData write nor the HKCU write succeeded;
-            // the returned value won't survive across runs.
+            // the caller's fallback value won't survive across runs.
         }
-        // This value changes on every call, so the machine ID built from it also changes.
-        return NewGuid();
+        return null;
     }
 
     private static bool IsWellFormed(string value) =>

@@ -16,6 +16,7 @@ public enum InstallGuidSource
     ProgramDataExisting,
     ProgramDataCreated,
     UserRegistry,
+    Unsaved,
 }
 
 public enum NguonMachineId

@@ -151,7 +151,7 @@ public static class ZipInstaller
             // removes the temp folder.
             Directory.Move(tempDir, finalDir);
             // Xoa zip da verify.
-            try { File.Delete(verifiedZipPath); } catch (IOException) { }
+            try { File.Delete(verifiedZipPath); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             return InstallResult.Ok(version, finalDir);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
