@@ -1,7 +1,7 @@
 /*
  * Stand-in for Windows' user32.dll off Windows: only MessageBoxW, which JalbeVik.exe calls for its
  * error boxes. It writes the caption and the text to stderr as UTF-8 and answers IDOK. Built by
- * 002_part/JalbeVik.csproj as libuser32.dll.so beside the program, where .NET finds it.
+ * JalbeVik/JalbeVik.csproj as libuser32.dll.so beside the program, where .NET finds it.
  */
 #include <stdint.h>
 #include <stdio.h>

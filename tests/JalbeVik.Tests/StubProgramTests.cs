@@ -1,5 +1,5 @@
 /*
- * JalbeVik.exe (002_part): picking the newest launcher version and its entry program, and the
+ * JalbeVik.exe (JalbeVik/): picking the newest launcher version and its entry program, and the
  * program itself started from a folder as a user starts it.
  */
 using System.Diagnostics;
