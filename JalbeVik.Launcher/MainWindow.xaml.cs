@@ -353,9 +353,9 @@ namespace JalbeVik.Launcher
             catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception
                                             or NotSupportedException) { }
 
-            // Returns only when a handle exists and CuaSoNnative.DuaLenTruoc reports success. In
+            // Returns only when a handle exists and CuaSoNative.DuaLenTruoc reports success. In
             // every other case the user is told to wait instead of clicking again.
-            if (hwnd != 0 && CuaSoNnative.DuaLenTruoc(hwnd)) return;
+            if (hwnd != 0 && CuaSoNative.DuaLenTruoc(hwnd)) return;
 
             MessageBox.Show(
                 "Auto đang mở, chờ một lát." +

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 namespace JalbeVik.Launcher;
 
-internal static class CuaSoNnative
+internal static class CuaSoNative
 {
     private const int SW_RESTORE = 9;
 
