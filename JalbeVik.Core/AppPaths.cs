@@ -9,7 +9,7 @@ namespace JalbeVik.Core;
 public static class AppPaths
 {
     /// <summary>Ghi đè cho dev/smoke: trỏ root kiểu legacy.</summary>
-    public const string RootEnvVar = "BELRILIX_ROOT";
+    public const string RootEnvVar = Brand.BienRoot;
 
     private static readonly Lazy<string> _root = new(ResolveRoot);
     public static string Root => _root.Value;
@@ -20,7 +20,7 @@ public static class AppPaths
     public static string LauncherConfigFile => Path.Combine(UserData, "launcher.json");
     public static string Downloads => Path.Combine(UserData, "downloads");
 
-    public static readonly string[] StubNames = new[] { "JalbeVik.exe" };
+    public static readonly string[] StubNames = new[] { Brand.StubExe };
     public static string StubExe => StubNames.Select(n => Path.Combine(Root, n))
                                               .FirstOrDefault(File.Exists) ?? Path.Combine(Root, StubNames[0]);
 

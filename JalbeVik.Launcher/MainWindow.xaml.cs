@@ -198,7 +198,7 @@ namespace JalbeVik.Launcher
                             ? $"Đang tải {d.DaTai / 1_000_000}/{d.Tong / 1_000_000} MB ({d.PhanTram:0}%)"
                             : $"Đang tải {d.DaTai / 1_000_000} MB";
                     }),
-                    "stable");
+                    UpdateFlow.ChannelStable);
 
                 // A discontinued product only shows a warning and returns. Unlike a discontinued
                 // API error, it does not stop the app.

@@ -236,7 +236,7 @@ public sealed class ApiClient
 
         // 429 is RateLimited, a leftover status of 500 or above such as 501 is Infrastructure, and
         // anything lower such as 400, 401 or 404 is Denied.
-        var kind = status == (HttpStatusCode)429
+        var kind = status == HttpStatusCode.TooManyRequests
             ? ApiFailureKind.RateLimited
             : (int)status >= 500 ? ApiFailureKind.Infrastructure : ApiFailureKind.Denied;
         return new ApiError(kind, status, code, message, retryAfter);

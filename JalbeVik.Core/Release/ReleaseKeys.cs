@@ -23,7 +23,7 @@ public static class ReleaseKeys
 
     public static IReadOnlyList<ReleasePublicKey> Trusted { get; } =
     [
-        new("belrilix-rel-A", KhoaA),
-        new("belrilix-rel-B", KhoaB),
+        new(Brand.NhanKhoaA, KhoaA),
+        new(Brand.NhanKhoaB, KhoaB),
     ];
 }

@@ -118,7 +118,7 @@ public sealed class VersionedLayout
         }
         // Thu muc .tmp cua lan cai dang do: chi xoa khi an toan va khong con lan cai nao giu.
         if (Directory.Exists(VersionsDir))
-            foreach (var tm in Directory.GetDirectories(VersionsDir, "*.tmp"))
+            foreach (var tm in Directory.GetDirectories(VersionsDir, "*" + TempSuffix))
             {
                 // A leftover .tmp folder is removed only when both the delete-safety check and the
                 // install-attempt check allow it; their reason strings are discarded.

@@ -145,7 +145,7 @@ public static class ZipInstaller
             AppInstallState.Initialize(tempDir);
             // The marker is removed after the install id is written and before the rename, so the
             // final folder does not carry it.
-            File.Delete(Path.Combine(tempDir, ".installing.json"));
+            File.Delete(Path.Combine(tempDir, InstallAttemptState.MarkerFile));
 
             // Directory.Move throws IOException if finalDir already exists, and the catch then
             // removes the temp folder.

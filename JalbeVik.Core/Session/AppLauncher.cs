@@ -112,8 +112,8 @@ public sealed class AppLauncher
             psi.ArgumentList.Add(pipe.PipeName);
             if (maCaiDat is not null)
             {
-                psi.Environment["BELRILIX_APP_VERSION_DIR"] = thuMucPhienBan!;
-                psi.Environment["BELRILIX_APP_INSTALL_ID"] = maCaiDat;
+                psi.Environment[Brand.BienAppVersionDir] = thuMucPhienBan!;
+                psi.Environment[Brand.BienAppInstallId] = maCaiDat;
             }
             process = Process.Start(psi)!;
         }
@@ -277,7 +277,7 @@ public sealed class FileSystemAppLocator : IAppLocator
     /// </summary>
     private static string? TimExe(string dir)
     {
-        var manifest = Path.Combine(dir, ".manifest.json");
+        var manifest = Path.Combine(dir, ZipInstaller.KeptManifestName);
         if (File.Exists(manifest))
         {
             try
