@@ -53,8 +53,8 @@ public static class AppPaths
         var parent = Path.GetDirectoryName(baseDir);
         if (parent != null && string.Equals(Path.GetFileName(parent), "versions",
                 StringComparison.OrdinalIgnoreCase) &&
-            Path.GetDirectoryName(parent) is { } gocSong)
-            return gocSong;
+            Path.GetDirectoryName(parent) is { } goc)
+            return goc;
         return baseDir;
     }
 

@@ -23,7 +23,7 @@ public sealed class LauncherConfig : Auth.IDemGiaHan
     public long GiaHanHongKhongDocDuoc { get; set; }
 
     /// <summary>Đường dẫn của instance đã Load; các bộ đếm tự lưu vào đây.</summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string? DuongDan { get; set; }
 
     /// <inheritdoc />
@@ -48,8 +48,7 @@ public sealed class LauncherConfig : Auth.IDemGiaHan
 
     private void TuLuu()
     {
-        var duongDan = DuongDan;
-        if (duongDan is { Length: > 0 })
+        if (DuongDan is { Length: > 0 } duongDan)
             Save(duongDan);
     }
 

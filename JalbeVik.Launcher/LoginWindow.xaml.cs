@@ -166,7 +166,7 @@ namespace JalbeVik.Launcher
             // path does.
             TrangThai.Foreground = (System.Windows.Media.Brush)FindResource(ban ? "ChuMo" : "Do");
             if (thongBao != null) TrangThai.Text = thongBao;
-            Cursor = ban ? System.Windows.Input.Cursors.Wait : System.Windows.Input.Cursors.Arrow;
+            Cursor = ban ? Cursors.Wait : Cursors.Arrow;
         }
 
         protected override void OnClosed(EventArgs e)

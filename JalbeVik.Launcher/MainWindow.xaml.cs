@@ -10,15 +10,19 @@
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media.Imaging;
 using Microsoft.Win32;
+using JalbeVik.Core;
 using JalbeVik.Core.Api;
 using JalbeVik.Core.Auth;
 using JalbeVik.Core.Release;
+using JalbeVik.Core.Session;
 
 namespace JalbeVik.Launcher
 {
@@ -28,13 +32,13 @@ namespace JalbeVik.Launcher
         /// The signed-in account. It is replaced after a successful session refresh, so later
         /// starts and the header use the new token.
         /// </summary>
-        private JalbeVik.Core.Auth.StoredAccount _acc;
+        private StoredAccount _acc;
         /// <summary>
         /// Bound as the grid's ItemsSource, so adding or clearing cards updates the view directly.
         /// </summary>
         private readonly ObservableCollection<TheSanPham> _the = new ObservableCollection<TheSanPham>();
 
-        public MainWindow(JalbeVik.Core.Auth.StoredAccount acc)
+        public MainWindow(StoredAccount acc)
         {
             InitializeComponent();
             _acc = acc;
@@ -133,9 +137,9 @@ namespace JalbeVik.Launcher
             if (duong == null) return;
             try
             {
-                var anh = new System.Windows.Media.Imaging.BitmapImage();
+                var anh = new BitmapImage();
                 anh.BeginInit();
-                anh.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                anh.CacheOption = BitmapCacheOption.OnLoad;
                 anh.UriSource = new Uri(duong);
                 anh.EndInit();
                 anh.Freeze();
@@ -169,7 +173,7 @@ namespace JalbeVik.Launcher
             // The choice is saved before any download, so the next list load puts this product
             // first even when opening fails.
             App.Config.LastProductId = t.ProductId;
-            App.Config.Save(JalbeVik.Core.AppPaths.LauncherConfigFile);
+            App.Config.Save(AppPaths.LauncherConfigFile);
 
             // Both the enabled state and the old content are restored in the finally block on
             // every exit, including the early returns.
@@ -223,13 +227,13 @@ namespace JalbeVik.Launcher
                     // The process is recorded so a second click brings it forward. It is then
                     // watched for an early exit, and old versions are pruned once the new one is
                     // confirmed OK.
-                    case JalbeVik.Core.Session.StartAppOutcome.Ok:
+                    case StartAppOutcome.Ok:
                         GhiNhoAppCon(t.ProductId, res.TienTrinh);
                         NhinAppConMotLat(t.ProductId, res.TienTrinh, t.Ten, layout.DataDir);
                         DonAppConKhiCoOk(layout);
                         break;
 
-                    case JalbeVik.Core.Session.StartAppOutcome.NotInstalled:
+                    case StartAppOutcome.NotInstalled:
                         // The layout is read again after EnsureAsync. If a version exists, its
                         // executable is missing from the install; otherwise the install never
                         // happened.
@@ -242,7 +246,7 @@ namespace JalbeVik.Launcher
                             "JalbeVik", MessageBoxButton.OK, MessageBoxImage.Information);
                         break;
 
-                    case JalbeVik.Core.Session.StartAppOutcome.OpenSessionFailed:
+                    case StartAppOutcome.OpenSessionFailed:
                         // A machine mismatch clears the stored account and returns to login with
                         // the username filled in.
                         if (res.ApiError.Code == "MACHINE_MISMATCH")
@@ -283,7 +287,7 @@ namespace JalbeVik.Launcher
                                 var lai = await App.Apps.StartAsync(t.ProductId, _acc.AccountToken);
                                 // On the retry, any outcome other than Ok only shows its
                                 // message, and no second refresh is tried.
-                                if (lai.Outcome != JalbeVik.Core.Session.StartAppOutcome.Ok)
+                                if (lai.Outcome != StartAppOutcome.Ok)
                                 {
                                     MessageBox.Show(lai.MoTaChoKhach(), "JalbeVik", MessageBoxButton.OK, MessageBoxImage.Warning);
                                     break;
@@ -332,7 +336,7 @@ namespace JalbeVik.Launcher
         }
 
         /// <summary>Ghi nhớ app con đã mở — để không mở lần hai.</summary>
-        private static void GhiNhoAppCon(string productId, System.Diagnostics.Process? proc)
+        private static void GhiNhoAppCon(string productId, Process? proc)
         {
             // When there is no process, nothing is recorded, so the next click starts the product
             // again.
@@ -340,7 +344,7 @@ namespace JalbeVik.Launcher
         }
 
         /// <summary>Auto đã mở thì đưa cửa sổ của nó lên trước — không mở bản thứ hai (process lock sẽ lỗi).</summary>
-        private void DuaCuaSoLen(System.Diagnostics.Process proc)
+        private void DuaCuaSoLen(Process proc)
         {
             // Refresh drops cached process data so MainWindowHandle is read again. The caught
             // exceptions, such as for a process that has exited, leave hwnd at 0.
@@ -350,7 +354,7 @@ namespace JalbeVik.Launcher
                 proc.Refresh();
                 hwnd = proc.MainWindowHandle;
             }
-            catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception
+            catch (Exception ex) when (ex is InvalidOperationException or Win32Exception
                                             or NotSupportedException) { }
 
             // Returns only when a handle exists and CuaSoNative.DuaLenTruoc reports success. In
@@ -365,7 +369,7 @@ namespace JalbeVik.Launcher
         }
 
         /// <summary>Theo dõi app con một lúc; nếu nó thoát sớm thì bỏ ghi nhớ và báo cho người dùng.</summary>
-        private void NhinAppConMotLat(string productId, System.Diagnostics.Process? proc,
+        private void NhinAppConMotLat(string productId, Process? proc,
             string tenSanPham, string thuMucData)
         {
             // A null process is not watched. The watch runs off the UI thread, and when
@@ -375,7 +379,7 @@ namespace JalbeVik.Launcher
             if (proc == null) return;
             _ = Task.Run(async () =>
             {
-                var cauThoatSom = await JalbeVik.Core.Session.MaThoatAppCon.CauKhiChetSomAsync(proc, thuMucData).ConfigureAwait(false);
+                var cauThoatSom = await MaThoatAppCon.CauKhiChetSomAsync(proc, thuMucData).ConfigureAwait(false);
                 if (cauThoatSom != null) App.AppConDangChay.Bo(productId);
                 if (cauThoatSom == null) return;
                 await Dispatcher.InvokeAsync(() =>
@@ -385,7 +389,7 @@ namespace JalbeVik.Launcher
         }
 
         /// <summary>Khi bản mới được xác nhận khoẻ thì dọn bản cũ.</summary>
-        private static void DonAppConKhiCoOk(JalbeVik.Core.Release.VersionedLayout layout)
+        private static void DonAppConKhiCoOk(VersionedLayout layout)
         {
             // Runs in the background without being awaited, and cancellation during the wait is
             // swallowed.

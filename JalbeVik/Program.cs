@@ -26,15 +26,15 @@ internal static class Program
 
     internal static int Run(string[] args)
     {
-        string root = Path.Combine(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar), "versions");
-        string? latest = FindLatestVersion(root);
+        string versionsDir = Path.Combine(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar), "versions");
+        string? latest = FindLatestVersion(versionsDir);
         if (latest == null)
         {
             Fail("Thiếu thư mục versions\\. Hãy tải lại bản đầy đủ từ launcher-downloads.example/download.");
             return 1;
         }
 
-        string dir = Path.Combine(root, latest);
+        string dir = Path.Combine(versionsDir, latest);
         string target = Path.Combine(dir, ReadEntryApp(dir, "JalbeVikLauncher.exe"));
         if (!File.Exists(target))
         {

@@ -71,7 +71,7 @@ public sealed class ApiClient
         _http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
         _httpTai = handler is null ? new HttpClient() : new HttpClient(handler, disposeHandler: false);
-        _httpTai.Timeout = System.Threading.Timeout.InfiniteTimeSpan; // tai tep lon khong bi cat giua chung
+        _httpTai.Timeout = Timeout.InfiniteTimeSpan; // tai tep lon khong bi cat giua chung
         _httpTai.DefaultRequestHeaders.UserAgent.ParseAdd($"JalbeVikLauncher/{launcherVersion}");
 
         _maxInfraRetries = maxInfraRetries;

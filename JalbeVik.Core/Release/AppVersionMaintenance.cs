@@ -88,10 +88,9 @@ public sealed class AppVersionMaintenance
         try
         {
             string path = Path.Combine(appBase, ".cleanup-status.json");
-            DateTimeOffset nowUtc = DateTimeOffset.UtcNow;
             AppInstallState.WriteAtomic(path, JsonSerializer.Serialize(new
             {
-                at = nowUtc.ToString("O"),
+                at = DateTimeOffset.UtcNow.ToString("O"),
                 deleted = report.DeletedVersions,
                 kept = report.KeptVersions.Select(x =>
                     new { version = x.Version, reason = x.Reason })

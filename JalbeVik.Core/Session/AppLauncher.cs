@@ -266,8 +266,8 @@ public sealed class FileSystemAppLocator : IAppLocator
         // The locator returns null both when no version resolves and when the version directory
         // has no usable executable.
         if (r.Kind == ResolveKind.Nothing) return null;
-        var dir = TimExe(r.Dir!);
-        return dir is null ? null : new InstalledApp(dir, r.Version!, layout, r.Version);
+        var exe = TimExe(r.Dir!);
+        return exe is null ? null : new InstalledApp(exe, r.Version!, layout, r.Version);
     }
 
     /// <summary>

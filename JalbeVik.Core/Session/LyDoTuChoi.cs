@@ -59,18 +59,18 @@ public sealed record LyDoTuChoi(DateTimeOffset GhiLuc, int Ma, string LyDo)
     {
         // The capacity is capped at 301 characters, since at most that many are kept before the
         // cut.
-        var thap = new System.Text.StringBuilder(Math.Min(tho.Length, DaiToiDaHienChoKhach + 1));
+        var sb = new System.Text.StringBuilder(Math.Min(tho.Length, DaiToiDaHienChoKhach + 1));
         bool cachTrang = false;
         foreach (var c in tho)
         {
             // Runs of whitespace or control characters become one space, and leading and trailing
             // runs vanish, so "  a\t\n b " becomes "a b".
             if (char.IsWhiteSpace(c) || char.IsControl(c)) { cachTrang = true; continue; }
-            if (cachTrang && thap.Length > 0) thap.Append(' ');
+            if (cachTrang && sb.Length > 0) sb.Append(' ');
             cachTrang = false;
-            thap.Append(c);
+            sb.Append(c);
         }
-        var kq = thap.ToString();
+        var kq = sb.ToString();
         // A longer result keeps its first 300 characters plus "…", giving 301 characters in total.
         return kq.Length <= DaiToiDaHienChoKhach
             ? kq : kq[..DaiToiDaHienChoKhach] + "…";
